@@ -151,7 +151,10 @@ WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = '{EscapeLiteral(databa
             var psi = new ProcessStartInfo
             {
                 FileName = "sudo",
-                ArgumentList = { "-u", "postgres", "psql", "-c", sql },
+                // The script goes in on standard input, because psql runs a -c string as plain SQL
+                // and sends \gexec to the server; ON_ERROR_STOP makes a failing statement exit non-zero.
+                ArgumentList = { "-u", "postgres", "psql", "-v", "ON_ERROR_STOP=1" },
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -162,6 +165,8 @@ WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = '{EscapeLiteral(databa
             if (process == null)
                 return SetupResult.Fail("Failed to start sudo process");
 
+            await process.StandardInput.WriteAsync(sql);
+            process.StandardInput.Close();
             await process.WaitForExitAsync();
 
             if (process.ExitCode == 0)
