@@ -7,6 +7,12 @@ public class ApiSettings {
 
 	public bool DevMode { get; }
 
+	/// <summary>
+	/// Replaces the base URL of every datacenter when set, so that runs and tests reach a server on
+	/// this machine.
+	/// </summary>
+	public string? BaseUrl { get; init; }
+
 	public ApiSettings(bool devMode) {
 		DevMode = devMode;
 	}
@@ -26,6 +32,9 @@ public class ApiSettings {
 	}
 
 	public string GetMailApiBaseUrl(string datacenterCode) {
+		if (!string.IsNullOrEmpty(BaseUrl)) {
+			return BaseUrl;
+		}
 		// The trailing slash keeps relative paths under mail1 when combined with a base Uri.
 		return $"https://{GetDomain(datacenterCode)}/mail1/";
 	}

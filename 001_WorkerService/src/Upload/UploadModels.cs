@@ -101,3 +101,7 @@ public class UploadMergedRecordChunkedRequest {
 	public string? MergedFileId { get; set; }
 	public string? MergedSpeedupFileId { get; set; }
 }
+
+public class UploadFileResponse {
+	public string FileId { get; set; } = "";
+}
