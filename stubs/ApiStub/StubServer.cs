@@ -11,7 +11,9 @@ public static class StubServer
 
     public static WebApplication Build(string[] args)
     {
-        var app = WebApplication.CreateBuilder(args).Build();
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+        var app = builder.Build();
         var sessions = new ConcurrentDictionary<long, long>();
         var files = new ConcurrentDictionary<string, byte[]>();
         var records = new ConcurrentDictionary<long, long>();
