@@ -58,6 +58,14 @@ public sealed class WorkerFixture : IAsyncLifetime
             .UseSetting("Database:Recorder", "catalog_test_worker_recorder")
             .UseSetting("Api:BaseUrl", Stub.Urls.Single() + "/mail1/"));
         _ = App.Server;
+
+        // The tests below change the stored credential, so the start's upload has to be over first.
+        await TestDatabase.WaitUntilAsync(async () =>
+        {
+            using var scope = App.Services.CreateScope();
+            return await scope.ServiceProvider.GetRequiredService<WorkerDbContext>().ChunkUploads
+                .AnyAsync(cu => cu.RecorderChunkId == PendingChunkId && cu.UploadStatus != "pending");
+        });
     }
 
     public async Task DisposeAsync()
@@ -132,7 +140,7 @@ public class WorkerTests : IClassFixture<WorkerFixture>
     [Fact]
     public async Task PendingChunkAtStartIsProcessedAndUploaded()
     {
-        var upload = await WaitForUploadAsync(_fixture.PendingChunkId, u => u.UploadStatus != "pending");
+        var upload = (await UploadOfAsync(_fixture.PendingChunkId))!;
 
         Assert.Equal("uploaded", upload.UploadStatus);
         Assert.NotNull(upload.ServerChunkId);
@@ -164,7 +172,7 @@ public class WorkerTests : IClassFixture<WorkerFixture>
         // A merge reported after the upload goes at once.
         Emit(new RecorderEvent.ChunkProcessed(sessionId, late, NoFiles));
         await WaitForUploadAsync(late, u => u.ServerChunkId != null);
-        Emit(new RecorderEvent.ChunkAudioMerged(sessionId, late, "", ""));
+        Emit(new RecorderEvent.ChunkMerged(sessionId, late, "", ""));
         Assert.Equal("uploaded", (await WaitForUploadAsync(late, u => u.MergeStatus is "uploaded" or "failed")).MergeStatus);
     }
 
