@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Threading.Channels;
 using Catalog.Dashboard;
 using Microsoft.EntityFrameworkCore;
+using RecorderLib.Data.Entities;
 using RecorderLib.Services;
 using WorkerService.Data;
 using WorkerService.Data.Entities;
@@ -59,8 +60,7 @@ public class UploadManager
     {
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<WorkerDbContext>();
-        var upload = await db.ChunkUploads.FirstOrDefaultAsync(cu =>
-            cu.TaskSessionId == taskSessionId && cu.RecorderChunkId == recorderChunkId);
+        var upload = await FindUploadAsync(db, taskSessionId, recorderChunkId);
         if (upload == null)
         {
             upload = new ChunkUpload { TaskSessionId = taskSessionId, RecorderChunkId = recorderChunkId };
@@ -70,8 +70,7 @@ public class UploadManager
 
         try
         {
-            var chunk = await scope.ServiceProvider.GetRequiredService<ChunkService>().GetAsync(recorderChunkId)
-                ?? throw new InvalidOperationException($"Chunk {recorderChunkId} is not in the recorder database");
+            var chunk = await GetChunkAsync(scope, recorderChunkId);
             var taskSession = await db.TaskSessions.SingleAsync(ts => ts.Id == taskSessionId);
             var credential = await GetCredentialAsync(db);
 
@@ -116,9 +115,10 @@ public class UploadManager
         }
         await db.SaveChangesAsync();
 
-        // A merge reported before the chunk was on the server was left pending; it goes now.
-        var mergeStatus = await db.ChunkUploads.Where(cu => cu.Id == upload.Id).Select(cu => cu.MergeStatus).SingleAsync();
-        if (upload.ServerChunkId.HasValue && mergeStatus == "pending")
+        // A merge reported before the chunk was on the server was left pending; it goes now. The
+        // status is read anew, since RecorderEventHandler may have set it during the upload.
+        if (upload.ServerChunkId.HasValue &&
+            await db.ChunkUploads.AnyAsync(cu => cu.Id == upload.Id && cu.MergeStatus == "pending"))
             QueueMergeChunk(taskSessionId, recorderChunkId);
     }
 
@@ -126,15 +126,13 @@ public class UploadManager
     {
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<WorkerDbContext>();
-        var upload = await db.ChunkUploads.FirstOrDefaultAsync(cu =>
-            cu.TaskSessionId == taskSessionId && cu.RecorderChunkId == recorderChunkId);
+        var upload = await FindUploadAsync(db, taskSessionId, recorderChunkId);
         if (upload?.ServerChunkId == null)
             return;
 
         try
         {
-            var chunk = await scope.ServiceProvider.GetRequiredService<ChunkService>().GetAsync(recorderChunkId)
-                ?? throw new InvalidOperationException($"Chunk {recorderChunkId} is not in the recorder database");
+            var chunk = await GetChunkAsync(scope, recorderChunkId);
             var credential = await GetCredentialAsync(db);
             using var response = await PostAsync(credential, "TaskTime/UploadMergedRecordChunked", JsonContent.Create(new UploadMergedRecordChunkedRequest
             {
@@ -155,6 +153,13 @@ public class UploadManager
         }
         await db.SaveChangesAsync();
     }
+
+    private static Task<ChunkUpload?> FindUploadAsync(WorkerDbContext db, int taskSessionId, int recorderChunkId) =>
+        db.ChunkUploads.FirstOrDefaultAsync(cu => cu.TaskSessionId == taskSessionId && cu.RecorderChunkId == recorderChunkId);
+
+    private static async Task<Chunk> GetChunkAsync(IServiceScope scope, int recorderChunkId) =>
+        await scope.ServiceProvider.GetRequiredService<ChunkService>().GetAsync(recorderChunkId)
+            ?? throw new InvalidOperationException($"Chunk {recorderChunkId} is not in the recorder database");
 
     private static async Task<Credential> GetCredentialAsync(WorkerDbContext db) =>
         await db.Credentials.OrderByDescending(c => c.UpdatedAt).FirstOrDefaultAsync()
