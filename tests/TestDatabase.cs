@@ -3,6 +3,9 @@ using Microsoft.EntityFrameworkCore;
 using RecorderLib.Data;
 using RecorderLib.Sources;
 
+// Test classes set up the catalog role at once otherwise, and on a cluster without it one of them fails.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Catalog.Tests;
 
 /// <summary>Fresh databases on the local PostgreSQL cluster, and test media made with FFmpeg.</summary>
