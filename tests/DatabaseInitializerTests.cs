@@ -19,6 +19,8 @@ public class DatabaseInitializerTests
         Assert.True(result.Success, result.Error);
         Assert.Contains("via sudo", result.Message);
         Assert.True(await _initializer.TryConnectAsync(DatabaseInitializer.BuildConnectionString(database)));
+        // On a port where no server listens, the sudo path must not set up the default server instead.
+        Assert.False((await _initializer.TryAutoSetupAsync(database, 1)).Success);
     }
 
     [Fact]

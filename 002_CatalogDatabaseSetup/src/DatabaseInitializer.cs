@@ -7,7 +7,8 @@ namespace Catalog.DatabaseSetup;
 public class DatabaseInitializer
 {
     public const string CatalogUser = "catalog";
-    public const string CatalogPassword = "Catalog1";
+    /// <summary>Set by the CATALOG_DB_PASSWORD environment variable; "Catalog1" when it is unset.</summary>
+    public static readonly string CatalogPassword = Environment.GetEnvironmentVariable("CATALOG_DB_PASSWORD") ?? "Catalog1";
 
     /// <summary>
     /// Returns false on any failure and hides the cause; callers get only reachable or not.
@@ -39,8 +40,7 @@ public class DatabaseInitializer
         // Try sudo approach on Linux
         if (!OperatingSystem.IsWindows())
         {
-            // The port is not passed here, so psql uses its default connection.
-            result = await TrySetupViaSudoAsync(databaseName);
+            result = await TrySetupViaSudoAsync(databaseName, port);
             if (result.Success) return result;
         }
 
@@ -80,9 +80,9 @@ public class DatabaseInitializer
             if (!await conn.ExecuteScalarAsync<bool>(
                 "SELECT EXISTS(SELECT 1 FROM pg_roles WHERE rolname = @user)", new { user = CatalogUser }))
             {
-                // Role DDL cannot take bind parameters, so the constant user and password are
-                // inlined.
-                await conn.ExecuteAsync($"CREATE USER {CatalogUser} WITH PASSWORD '{CatalogPassword}' CREATEDB");
+                // Role DDL cannot take bind parameters, so the constant user and the escaped
+                // password are inlined.
+                await conn.ExecuteAsync($"CREATE USER {CatalogUser} WITH PASSWORD '{EscapeLiteral(CatalogPassword)}' CREATEDB");
                 userCreated = true;
             }
 
@@ -129,7 +129,7 @@ public class DatabaseInitializer
     /// <summary>
     /// Try using sudo to run psql as postgres user (works on typical Linux installs)
     /// </summary>
-    private async Task<SetupResult> TrySetupViaSudoAsync(string databaseName)
+    private async Task<SetupResult> TrySetupViaSudoAsync(string databaseName, int? port = null)
     {
         try
         {
@@ -140,7 +140,7 @@ public class DatabaseInitializer
 DO $$
 BEGIN
     IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = '{CatalogUser}') THEN
-        CREATE USER {CatalogUser} WITH PASSWORD '{CatalogPassword}' CREATEDB;
+        CREATE USER {CatalogUser} WITH PASSWORD '{EscapeLiteral(CatalogPassword)}' CREATEDB;
     END IF;
 END
 $$;
@@ -160,6 +160,11 @@ WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = '{EscapeLiteral(databa
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
+            if (port.HasValue)
+            {
+                psi.ArgumentList.Add("-p");
+                psi.ArgumentList.Add(port.Value.ToString());
+            }
 
             using var process = Process.Start(psi);
             if (process == null)
@@ -200,8 +205,8 @@ WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = '{EscapeLiteral(databa
     private static string EscapeLiteral(string? value) => (value ?? string.Empty).Replace("'", "''");
 
     /// <summary>
-    /// Builds the application login with the same constant user and password that setup creates, so
-    /// the two must change together.
+    /// Builds the application login with the same user and password that setup creates, so the two
+    /// must change together.
     /// </summary>
     public static string BuildConnectionString(string databaseName, int? port = null)
     {
