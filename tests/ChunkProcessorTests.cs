@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Catalog.DatabaseSetup;
 using Catalog.Dashboard;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -107,5 +108,37 @@ public class ChunkProcessorTests
         Assert.False(missing.ProcessingComplete);
         Assert.Equal(1, missing.RetryCount);
         Assert.Contains("File not found", missing.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task QueueGoesOnAfterTheDatabaseWasUnavailable()
+    {
+        var video = TestDatabase.MakeMedia(_dir, "screen.ts", "testsrc=duration=1:size=320x240:rate=10");
+        var session = new Session { StartedAt = DateTime.UtcNow };
+        var connectionString = await TestDatabase.RecreateAsync("catalog_test_chunk_outage");
+        await using (var db = TestDatabase.Recorder(connectionString))
+        {
+            await db.Database.EnsureCreatedAsync();
+            db.Chunks.AddRange(NewChunk(session, "monitor", video), NewChunk(session, "monitor", video));
+            await db.SaveChangesAsync();
+        }
+
+        // No server answers while the first chunk is read and then marked failed.
+        var current = DatabaseInitializer.BuildConnectionString("postgres", 1);
+        var scopes = 0;
+        var services = new ServiceCollection()
+            .AddDbContext<RecorderDbContext>(o => { Interlocked.Increment(ref scopes); o.UseNpgsql(current); })
+            .AddScoped<ChunkService>()
+            .BuildServiceProvider();
+        using var processor = new ChunkProcessor(services.GetRequiredService<IServiceScopeFactory>(), _bus, new FfmpegHelper(), new CatalogLogger());
+        processor.Start();
+        processor.TriggerProcessing(1);
+        await TestDatabase.WaitUntilAsync(() => Task.FromResult(Volatile.Read(ref scopes) >= 2));
+        current = connectionString;
+        processor.TriggerProcessing(2);
+
+        await using var check = TestDatabase.Recorder(connectionString);
+        await TestDatabase.WaitUntilAsync(async () => (await check.Chunks.AsNoTracking().SingleAsync(c => c.Id == 2)).ProcessingComplete);
+        Assert.Equal(0, (await check.Chunks.AsNoTracking().SingleAsync(c => c.Id == 1)).RetryCount);
     }
 }

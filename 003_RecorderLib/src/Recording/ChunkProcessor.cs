@@ -87,8 +87,16 @@ public class ChunkProcessor : IDisposable
             {
                 _log.Error($"Error processing chunk {job.ChunkId}: {ex.Message}");
                 // This catch runs only for errors that escape ProcessChunkAsync, such as a failed
-                // database read, so the loop keeps running and the retry count still goes up.
-                MarkChunkFailed(job.ChunkId, ex.Message).GetAwaiter().GetResult();
+                // database read, so the loop keeps running and the retry count still goes up; when
+                // the database cannot store that either, the failure is only logged.
+                try
+                {
+                    MarkChunkFailed(job.ChunkId, ex.Message).GetAwaiter().GetResult();
+                }
+                catch (Exception markEx)
+                {
+                    _log.Error($"Could not mark chunk {job.ChunkId} as failed: {markEx.Message}");
+                }
             }
         }
     }
