@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Catalog.Dashboard;
@@ -451,7 +452,7 @@ Add-Type -AssemblyName System.Windows.Forms
 			// For example, "[30.000030 15.000000]" gives 30.00003 and 15. Zero or unparsable
 			// values are dropped, and an empty list falls back to 30.
 			var fpsList = fpsStr.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-				.Select(f => float.TryParse(f, out var fv) ? fv : 0)
+				.Select(f => float.TryParse(f, NumberStyles.Float, CultureInfo.InvariantCulture, out var fv) ? fv : 0)
 				.Where(f => f > 0)
 				.ToArray();
 			resolutions.Add(new CameraResolution
