@@ -227,7 +227,7 @@ public class ChunkProcessor : IDisposable
                 ProcessingComplete: true));
 
             _log.Debug($"Chunk {chunk.Id} processed successfully");
-            _eventBus.EmitChunkProcessed(chunk.SessionId, chunk.Id, new Events.ChunkFiles(
+            _eventBus.EmitChunkProcessed(chunk.SessionId, chunk.Id, new ChunkFiles(
                 OriginalPath: storeOriginal ? chunk.OriginalPath : null,
                 ProcessedPath: processedPath,
                 Proc1FpsPath: proc1FpsPath,
@@ -258,8 +258,7 @@ public class ChunkProcessor : IDisposable
         if (IsRecordingActive)
         {
             // During recording, use fewer threads
-            var availableProcessors = Environment.ProcessorCount;
-            threadCount = Math.Max(1, availableProcessors / 4);
+            threadCount = Math.Max(1, Environment.ProcessorCount / 4);
         }
 
         var threadArg = threadCount.HasValue ? $"-threads {threadCount}" : "";
